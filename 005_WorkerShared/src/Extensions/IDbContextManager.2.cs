@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using System.Collections.Concurrent;
+
+namespace Worker.Shared.Extensions
+{
+    public interface IDbContextManager<TContext> where TContext : DbContext
+    {
+        /// <summary>
+        /// Callers supply both the base name and a ready connection string.
+        /// </summary>
+        TContext GetDbContext(string nomeBase, string connectionString);
+    }
+}
