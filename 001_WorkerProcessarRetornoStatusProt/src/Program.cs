@@ -22,7 +22,7 @@ internal class Program
                    services.AddSingleton<QueueReceiver>();
                    services.AddSingleton<NfsWsService>();
                    services.AddSingleton<FatureExecService>();
-                   services.AddHostedService<Worker>();
+                   services.AddHostedService<WorkerProcessarRetornoStatusProtocoloWs.Worker>();
                })
                .Build();
 

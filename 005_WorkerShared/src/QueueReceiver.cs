@@ -8,7 +8,7 @@ using System.Text.Json;
 using Worker.Shared.@interface;
 using Worker.Shared.Model;
 
-namespace Worker.Shared
+namespace Worker.Shared.Services
 {
     /// <summary>
     /// Pull-based consumer holding one connection and one channel for its lifetime. The broker is

@@ -5,7 +5,7 @@ using System;
 using System.Text;
 using System.Text.Json;
 
-namespace Worker.Shared
+namespace Worker.Shared.Services
 {
     /// <summary>
     /// Opens a new connection and channel for each message; both are closed when EnviarParaFila

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using System.Collections.Concurrent;
 
 namespace Worker.Shared.Extensions
 {
@@ -7,7 +8,9 @@ namespace Worker.Shared.Extensions
     /// </summary>
     public interface IDbContextManager<TContext> where TContext : DbContext
     {
+        /// <summary>
+        /// Callers supply both the base name and a ready connection string.
+        /// </summary>
         TContext GetDbContext(string nomeBase, string connectionString);
     }
-
 }
