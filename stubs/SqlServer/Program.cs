@@ -173,7 +173,6 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
                     case 0x10: Login(r, mensagem); break;
                     case 0x01: Lote(r, Encoding.Unicode.GetString(mensagem, Cabecalhos(mensagem), mensagem.Length - Cabecalhos(mensagem)), [], false); break;
                     case 0x03: Rpc(r, mensagem); break;
-                    case 0x0E: Transacao(r, mensagem); break;
                     default: r.Done(0xFD, 0x20, 0); break;
                 }
                 Tds.EscreverMensagem(ssl, 0x04, r.ToArray());
@@ -225,21 +224,6 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
         cmd.ExecuteNonQuery();
     }
 
-    // Transaction manager: 5 = begin, 7 = commit, 8 = rollback.
-    void Transacao(Resposta r, byte[] m)
-    {
-        int pedido = BitConverter.ToUInt16(m, Cabecalhos(m));
-        byte[] descritor = [1, 0, 0, 0, 0, 0, 0, 0];
-        Executar(_conexao!, pedido == 5 ? "BEGIN" : pedido == 7 ? "COMMIT" : "ROLLBACK");
-        r.Token(0xE3, t =>
-        {
-            t.W.Write((byte)(pedido == 5 ? 8 : pedido == 7 ? 9 : 10));
-            if (pedido == 5) { t.W.Write((byte)8); t.W.Write(descritor); t.W.Write((byte)0); }
-            else { t.W.Write((byte)0); t.W.Write((byte)8); t.W.Write(descritor); }
-        });
-        r.Done(0xFD, 0, 0);
-    }
-
     // RPC: só sp_executesql (id 10): @stmt, @params e os valores.
     void Rpc(Resposta r, byte[] m)
     {
@@ -271,7 +255,7 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
         byte tipo = m[p++];
         switch (tipo)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x6F:
+            case 0x26: case 0x6F:
             {
                 p++;
                 int n = m[p++];
@@ -281,8 +265,6 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
                 return tipo switch
                 {
                     0x26 => n switch { 1 => b[0], 2 => BitConverter.ToInt16(b), 4 => BitConverter.ToInt32(b), _ => BitConverter.ToInt64(b) },
-                    0x68 => b[0] != 0,
-                    0x6D => n == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b),
                     _ => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b)).AddTicks(BitConverter.ToUInt32(b, 4) * 100000L / 3),
                 };
             }
@@ -297,18 +279,17 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
                 p += n;
                 return new DateTime(0).AddDays(dias).AddTicks(tempo * (long)Math.Pow(10, 7 - escala));
             }
-            case 0xE7: case 0xEF: case 0xA7: case 0xAF:
+            case 0xE7:
             {
                 int maximo = BitConverter.ToUInt16(m, p);
                 p += 7;
-                var codificacao = tipo is 0xE7 or 0xEF ? Encoding.Unicode : Encoding.Latin1;
                 if (maximo != 0xFFFF)
                 {
                     int n = BitConverter.ToUInt16(m, p);
                     p += 2;
                     if (n == 0xFFFF) return null;
                     p += n;
-                    return codificacao.GetString(m, p - n, n);
+                    return Encoding.Unicode.GetString(m, p - n, n);
                 }
                 // PLP: tamanho total de 8 bytes, pedaços com tamanho de 4 bytes, terminados por 0.
                 if (BitConverter.ToUInt64(m, p) == ulong.MaxValue) { p += 8; return null; }
@@ -316,7 +297,7 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
                 var ms = new MemoryStream();
                 for (int n; (n = BitConverter.ToInt32(m, p)) != 0; p += n) { p += 4; ms.Write(m, p, n); }
                 p += 4;
-                return codificacao.GetString(ms.ToArray());
+                return Encoding.Unicode.GetString(ms.ToArray());
             }
             default:
                 throw new NotSupportedException($"Tipo TDS 0x{tipo:X2} não suportado pelo stand-in.");
@@ -381,7 +362,6 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
                     {
                         null => DBNull.Value,
                         DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture),
-                        bool b => b ? 1 : 0,
                         _ => valor,
                     });
                 using var leitor = cmd.ExecuteReader();
@@ -421,10 +401,8 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
             tipos[i] = d.Contains("CHAR") || d.Contains("TEXT") ? 't'
                 : d.Contains("DATE") ? 'd'
                 : d.Contains("SMALLINT") ? 's'
-                : d.Contains("BIGINT") ? 'l'
                 : d.Contains("INT") ? 'i'
-                : d.Contains("REAL") || d.Contains("FLOA") || d.Contains("DOUB") ? 'f'
-                : primeiro switch { string => 't', double => 'f', _ => 'i' };
+                : primeiro is string ? 't' : 'i';
         }
 
         var w = r.W;
@@ -436,8 +414,7 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
             {
                 case 't': w.Write((byte)0xE7); w.Write((ushort)0xFFFF); w.Write(Colacao); break;
                 case 'd': w.Write((byte)0x2A); w.Write((byte)7); break;
-                case 'f': w.Write((byte)0x6D); w.Write((byte)8); break;
-                default: w.Write((byte)0x26); w.Write((byte)(tipos[i] == 's' ? 2 : tipos[i] == 'l' ? 8 : 4)); break;
+                default: w.Write((byte)0x26); w.Write((byte)(tipos[i] == 's' ? 2 : 4)); break;
             }
             r.BVarchar(leitor.GetName(i));
         }
@@ -467,15 +444,10 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
                         w.Write(BitConverter.GetBytes(tempo), 0, 5);
                         w.Write(BitConverter.GetBytes(dias), 0, 3);
                         break;
-                    case 'f':
-                        if (nulo) { w.Write((byte)0); break; }
-                        w.Write((byte)8); w.Write(Convert.ToDouble(v, CultureInfo.InvariantCulture));
-                        break;
                     default:
                         if (nulo) { w.Write((byte)0); break; }
                         long numero = Convert.ToInt64(v, CultureInfo.InvariantCulture);
                         if (tipos[i] == 's') { w.Write((byte)2); w.Write(checked((short)numero)); }
-                        else if (tipos[i] == 'l') { w.Write((byte)8); w.Write(numero); }
                         else { w.Write((byte)4); w.Write(checked((int)numero)); }
                         break;
                 }

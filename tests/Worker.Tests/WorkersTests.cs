@@ -113,6 +113,18 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
+    public void J2_falha_do_executavel_grava_ilog_e_deixa_a_nota()
+    {
+        Ambiente.Purgar("processar_xml", "enviar_xml_ws");
+        Nota(25, "EXPORTANDO");
+        Publicar("processar_xml", Envio(25, ambiente.UrlWs));
+        using var worker = new WorkerEmExecucao(ambiente, "002_WorkerConsumirFilaProcessar", _banco, "tests/fature-sem-sucesso.sh");
+
+        Assert.True(Ambiente.Esperar(() => Ilogs(25) == 1), worker.Log);
+        Assert.Equal("EXPORTANDO", Status(25));
+    }
+
+    [Fact]
     public void J3_notas_enviadas_ao_ws_viram_COMUNIC_WS_com_logs_e_vao_para_processar_retorno_xml()
     {
         Ambiente.Purgar("enviar_xml_ws", "processar_retorno_xml");
