@@ -171,7 +171,7 @@ class Sessao(TcpClient cliente, X509Certificate2 certificado, string pasta)
                 switch (tipo)
                 {
                     case 0x10: Login(r, mensagem); break;
-                    case 0x01: Lote(r, Encoding.Unicode.GetString(mensagem, Cabecalhos(mensagem), mensagem.Length - Cabecalhos(mensagem)), [], false); break;
+                    case 0x01: Lote(r, Encoding.Unicode.GetString(mensagem[Cabecalhos(mensagem)..]), [], false); break;
                     case 0x03: Rpc(r, mensagem); break;
                     default: r.Done(0xFD, 0x20, 0); break;
                 }

@@ -75,13 +75,7 @@ public sealed class Ambiente : IDisposable
 
     public static string NovoNome() => "T" + Guid.NewGuid().ToString("N")[..12];
 
-    public void Sql(string banco, string sql)
-    {
-        using var c = new SqlConnection(Banco(banco).ConnectionString);
-        c.Open();
-        using var cmd = new SqlCommand(sql, c);
-        cmd.ExecuteNonQuery();
-    }
+    public void Sql(string banco, string sql) => Valor(banco, sql);
 
     public object? Valor(string banco, string sql)
     {
