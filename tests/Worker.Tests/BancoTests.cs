@@ -20,7 +20,7 @@ public class BancoTests(Ambiente ambiente)
         new DbContextManager<T>(_servicos).GetDbContext(banco, ambiente.Banco(banco).ConnectionString);
 
     [Fact]
-    public void GerarLogs_liga_as_duas_zalrarel_na_lwl_e_avanca_os_contadores()
+    public async Task GerarLogs_liga_as_duas_zalrarel_na_lwl_e_avanca_os_contadores()
     {
         string banco = Ambiente.NovoNome();
         var log = _servicos.GetRequiredService<LogZalrarelLwl>();
@@ -39,6 +39,14 @@ public class BancoTests(Ambiente ambiente)
         Assert.Equal("http://ws", linha.LwlUrl);
         Assert.Equal(4, cnt.Cnts.AsNoTracking().Single(c => c.Tipo == "ZALRAREL").Numero);
         Assert.Equal(2, cnt.Cnts.AsNoTracking().Single(c => c.Tipo == "LWL").Numero);
+
+        // Pedidos ao mesmo tempo, cada um com seu contexto, recebem números diferentes.
+        var numeros = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() =>
+        {
+            using var outro = Contexto<CntDb>(banco);
+            return log.GerarProximoId(outro, "LWL", 0);
+        })));
+        Assert.Equal(Enumerable.Range(3, 8), numeros.Order());
     }
 
     [Fact]

@@ -15,14 +15,14 @@ public sealed class WorkerEmExecucao : IDisposable
     readonly StringBuilder _log = new();
     readonly Process _processo;
 
-    public WorkerEmExecucao(Ambiente ambiente, string projeto, string banco, string fature = "stubs/fature.sh", string modo = "M", int maximo = 1)
+    public WorkerEmExecucao(Ambiente ambiente, string projeto, string banco, string fature = "stubs/fature.sh", string modo = "M", int maximo = 1, string senhaRabbit = "guest")
     {
         string pasta = Directory.CreateTempSubdirectory("worker").FullName;
         File.WriteAllText(Path.Combine(pasta, "Smart.ini"), $"[SMART]\nServerName=127.0.0.1,{ambiente.PortaSql}\nLogId=sa\nLogPass=stub\nUserId=1\nDataBase{banco}={banco}\n[CONEXOES_WLG]\nBases={banco}\n");
         File.WriteAllText(Path.Combine(pasta, "appsettings.json"), JsonSerializer.Serialize(new
         {
             WorkerLoteGuias = new { CaminhoIniWindows = "Smart.ini", FatureExePath = Path.Combine(Ambiente.Raiz, fature), ModoExecucao = modo, MaxProcessosSimultaneos = maximo },
-            RabbitMQ = new { User = "guest", Pass = "guest" },
+            RabbitMQ = new { User = "guest", Pass = senhaRabbit },
         }));
         _processo = Ambiente.Iniciar(Ambiente.Dll(projeto + "/src", projeto[4..]), "", pasta, _log);
     }
@@ -80,6 +80,15 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
+    public void J1_falha_ao_publicar_volta_a_nota_a_EM_FILA_e_a_proxima_passada_tenta_de_novo()
+    {
+        Nota(4, "EM_FILA", "EXPORTACAO_LOTE_GUIAS");
+        using var worker = new WorkerEmExecucao(ambiente, "003_WorkerEnviarFilaProcessar", _banco, senhaRabbit: "senha-errada");
+
+        Assert.True(Ambiente.Esperar(() => Ilogs(4) >= 2), worker.Log);
+    }
+
+    [Fact]
     public void J2_filhas_que_comunicam_com_o_convenio_vao_para_enviar_xml_ws_com_a_url_da_nota()
     {
         Ambiente.Purgar("processar_xml", "enviar_xml_ws");
@@ -96,20 +105,23 @@ public class WorkersTests(Ambiente ambiente)
         Assert.Contains($"fature stand-in: nfs_ws_fature,10,N,1,110,S,0,'',{_banco}", worker.Log);
     }
 
-    // Nota deixada EXPORTANDO pelo executável, cliente fora do Smart.ini e modo paralelo.
+    // Nota deixada EXPORTANDO (ou em ERRO_XML) pelo executável, cliente fora do Smart.ini e modo paralelo.
     [Fact]
     public void J2_nota_deixada_EXPORTANDO_vira_ERRO_XML_e_cliente_desconhecido_nao_toca_a_nota()
     {
         Ambiente.Purgar("processar_xml", "enviar_xml_ws");
         foreach (int id in new[] { 20, 21, 22, 23 }) Nota(id, "EXPORTANDO");
         Nota(24, "GERADO", pai: 20, convenio: "S");
+        Nota(26, "ERRO_XML");
+        Nota(27, "GERADO", pai: 26, convenio: "S");
         Publicar("processar_xml", Envio(23, ambiente.UrlWs), "BaseDesconhecida");
-        foreach (int id in new[] { 20, 21, 22 }) Publicar("processar_xml", Envio(id, ambiente.UrlWs));
+        foreach (int id in new[] { 20, 21, 22, 26 }) Publicar("processar_xml", Envio(id, ambiente.UrlWs));
         using var worker = new WorkerEmExecucao(ambiente, "002_WorkerConsumirFilaProcessar", _banco, modo: "P", maximo: 2);
 
         Assert.True(Ambiente.Esperar(() => new[] { 20, 21, 22 }.All(id => Status(id) == "ERRO_XML")), worker.Log);
+        Assert.True(Ambiente.Esperar(() => worker.Log.Contains("Nota ID: 26 - ERRO_XML.")), worker.Log);
         Assert.Contains("ClienteId BaseDesconhecida não encontrado", worker.Log);
-        Assert.Equal(("EXPORTANDO", "GERADO"), (Status(23), Status(24)));
+        Assert.Equal(("EXPORTANDO", "GERADO", "GERADO"), (Status(23), Status(24), Status(27)));
     }
 
     [Fact]

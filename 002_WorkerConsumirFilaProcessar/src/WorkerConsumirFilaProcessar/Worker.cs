@@ -145,7 +145,7 @@ namespace WorkerConsumirFilaProcessar
                     var notaAtualizada = await _nfsWsService.ObterNotaAtualizada(contextNfs, nota.nfsNfsId);
 
                     // Error and success statuses end here without touching child notes.
-                    if (notaAtualizada.nfsStatus == "ERROS_XML" || notaAtualizada.nfsStatus == "ERRO_EXP")
+                    if (notaAtualizada.nfsStatus == "ERROS_XML" || notaAtualizada.nfsStatus == "ERRO_XML" || notaAtualizada.nfsStatus == "ERRO_EXP")
                     {
                         _logger.LogError($"Nota ID: {notaAtualizada.nfsNfsId} - {notaAtualizada.nfsStatus}.");
                         return;

@@ -85,8 +85,9 @@ namespace WorkerEnviarFilaProcessar
 
                 foreach (var nota in notas)
                 {
-                    // The status changes before publishing. Nothing here reverts it if publishing
-                    // fails. A false result skips the note without any log entry.
+                    // The status changes before publishing and goes back to EM_FILA if publishing
+                    // fails, so the next pass picks the note again. A false result skips the note
+                    // without any log entry.
                     var statusAtualizado = await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, nota.NfsId, "EXPORTANDO");
 
                     if (statusAtualizado)
@@ -108,12 +109,14 @@ namespace WorkerEnviarFilaProcessar
                             {
                                 _logger.LogError(ex, "Erro ao enviar nota ID {id} para fila [processar_xml] na base {base}.", nota.NfsId, nomeBase);
                                 await _nfsWsService.InserirNfsWsIlog(contextIlog, nota.NfsId, "Erro ao enviar para fila [processarXML]: " + ex.Message, "Worker");
+                                await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, nota.NfsId, "EM_FILA");
                             }
                         }
                         else
                         {
                             _logger.LogError("Erro ao recarregar nota ID {id} na base {base}.", nota.NfsId, nomeBase);
                             await _nfsWsService.InserirNfsWsIlog(contextIlog, nota.NfsId, "Erro ao recarregar nota para envio à fila [processar_xml].", "Worker");
+                            await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, nota.NfsId, "EM_FILA");
                         }
                     }
                 }

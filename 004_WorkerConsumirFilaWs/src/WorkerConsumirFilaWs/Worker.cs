@@ -97,20 +97,20 @@ namespace WorkerConsumirFilaWs
                 var contextZalrarel = _dbContextManagerZalrarel.GetDbContext(clienteId, conexao.ConnectionString);
                 var contextLwl = _dbContextManagerLwl.GetDbContext(clienteId, conexao.ConnectionString);
 
-                var url = nota.nfsWsUrlEnvioLote;
-
-                if (string.IsNullOrEmpty(url))
-                {
-                    var erro = $"URL de envio do WebService está vazia para a nota ID: {nota.nfsNfsId}.";
-                    _logger.LogError(erro);
-                    await _nfsWsService.InserirNfsWsIlog(contextIlog, nota.nfsNfsId, erro, "Worker");
-                    await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, nota.nfsNfsId, "ERRO_XML");
-                    await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, nota.nfsWsIdPai, "ERRO_XML");
-                    continue;
-                }
-
                 try
                 {
+                    var url = nota.nfsWsUrlEnvioLote;
+
+                    if (string.IsNullOrEmpty(url))
+                    {
+                        var erro = $"URL de envio do WebService está vazia para a nota ID: {nota.nfsNfsId}.";
+                        _logger.LogError(erro);
+                        await _nfsWsService.InserirNfsWsIlog(contextIlog, nota.nfsNfsId, erro, "Worker");
+                        await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, nota.nfsNfsId, "ERRO_XML");
+                        await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, nota.nfsWsIdPai, "ERRO_XML");
+                        continue;
+                    }
+
                     // The note is marked as being sent before the post. If the status cannot be
                     // set, the note is skipped, and the finally block still disposes the contexts.
                     var atualizado = await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, nota.nfsNfsId, "ENVIO_WS");

@@ -46,7 +46,8 @@ namespace Worker.Shared.Entities
 
                         secaoAtual = nomeSecao;
                         secoesProcessadas.Add(nomeSecao);
-                        linhasFiltradas.Add(trimmed);
+                        // Written in upper case, the names the parser's lookups below use.
+                        linhasFiltradas.Add($"[{nomeSecao.ToUpperInvariant()}]");
                         continue;
                     }
 

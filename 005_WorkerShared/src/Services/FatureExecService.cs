@@ -63,9 +63,10 @@ namespace Worker.Shared.Services
                     // Inicia o processo
                     process.Start();
                     
-                    // Lê os logs
-                    string output = await process.StandardOutput.ReadToEndAsync();
+                    // Lê os logs: as duas leituras correm juntas, para que nenhum pipe cheio pare o processo
+                    var leituraOutput = process.StandardOutput.ReadToEndAsync();
                     string error = await process.StandardError.ReadToEndAsync();
+                    string output = await leituraOutput;
 
                     // ExitCode can only be read once the process has exited, so this wait must
                     // come before it.
@@ -126,8 +127,9 @@ namespace Worker.Shared.Services
                 using (Process process = new Process { StartInfo = pInfo })
                 {
                     process.Start();
-                    string output = await process.StandardOutput.ReadToEndAsync();
+                    var leituraOutput = process.StandardOutput.ReadToEndAsync();
                     string error = await process.StandardError.ReadToEndAsync();
+                    string output = await leituraOutput;
 
                     await process.WaitForExitAsync();
                     _logger.LogInformation($"PID: {process.Id}, ExitCode: {process.ExitCode}");

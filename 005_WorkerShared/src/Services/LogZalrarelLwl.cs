@@ -47,6 +47,8 @@ namespace Worker.Shared.Services
         public int GerarLwl(LwlDb lwlDb, CntDb cntDb, string url, string nomeMetodo, int zalrarelIdEnvio, int zalrarelIdRetorno, string mensagem, string status)
         {
             int novoId = GerarProximoId(cntDb, "LWL", 0);
+            // 0 means the counter failed, and no row is written with it.
+            if (novoId == 0) return 0;
             DateTime dataHoraEnvio = DateTime.Now;
             try
             {
@@ -84,6 +86,7 @@ namespace Worker.Shared.Services
                 // The counter step is saved before the ZALRAREL row, so a failed insert still uses up
                 // that number.
                 int novoId = GerarProximoId(cntDb, "ZALRAREL", 0);
+                if (novoId == 0) return 0;
 
                 var zalrarel = new Zalrarel
                 {
@@ -114,14 +117,16 @@ namespace Worker.Shared.Services
 
                 int novoNumero = maiorNumero + 1;
 
-                // Finds the row again by the old maximum so its number is updated in place rather
-                // than duplicated.
+                // An existing row is incremented by the database itself in one statement, so callers
+                // running at the same time each get their own number.
                 var cntExistente = cntDb.Cnts
-                    .FirstOrDefault(c => c.Tipo == cntTipo && c.Serie == cntSerie && c.Numero == maiorNumero);
+                    .FirstOrDefault(c => c.Tipo == cntTipo && c.Serie == cntSerie);
 
                 if (cntExistente != null)
                 {
-                    cntExistente.Numero = novoNumero;
+                    novoNumero = cntDb.Database.SqlQueryRaw<int>(
+                        "UPDATE cnt SET CNT_NUM = ISNULL(CNT_NUM, 0) + 1 OUTPUT INSERTED.CNT_NUM AS Value WHERE CNT_TIPO = {0} AND CNT_SERIE = {1}",
+                        cntTipo, cntSerie).AsEnumerable().Single();
                 }
                 else
                 {

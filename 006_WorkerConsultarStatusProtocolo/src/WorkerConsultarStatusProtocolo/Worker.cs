@@ -162,6 +162,7 @@ public class Worker : BackgroundService
             await contextILog.DisposeAsync();
             await contextCnt.DisposeAsync();
             await contextLwl.DisposeAsync();
+            await contextZalrarel.DisposeAsync();
             await contextNfs.DisposeAsync();
         }
     }
