@@ -12,7 +12,7 @@ namespace Worker.Shared.Services
     /// Writes request/response logs: two ZALRAREL rows hold the content, then one LWL row links them.
     /// Ids come from the CNT counter table.
     /// </summary>
-    public class LogZalrarelLwl : ILogZalrarelLwL
+    public class LogZalrarelLwl : ILogZalrarelLwl
     {
         private readonly IServiceScopeFactory _serviceScopeFactory;
         private readonly ILogger<LogZalrarelLwl> _logger;

@@ -3,7 +3,7 @@ using Worker.Shared.Entities;
 
 namespace Worker.Shared.@interface
 {
-    public interface ILogZalrarelLwL
+    public interface ILogZalrarelLwl
     {
         int GerarLogs(LwlDb lwlDb, ZalrarelDb zalrarelDb, CntDb cntDb, string descricaoEnvio, string conteudoEnvio, 
                       string descricaoRetorno, string conteudoRetorno, string url, string nomeMetodo, 
