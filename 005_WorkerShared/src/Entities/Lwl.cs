@@ -44,5 +44,5 @@ public class Lwl
     public string LwlVersao { get; set; }
 
     [Column("lwl_status")]
-    public string lwlStatus { get; set; } = string.Empty;
+    public string LwlStatus { get; set; } = string.Empty;
 }

@@ -38,5 +38,5 @@ public class NfsWsIlog
     public string NfsWsIlogMotivoGlosa { get; set; } = string.Empty;
 
     [Column("nfs_ws_ilog_numero_protocolo")]
-    public string NfsWsILogNumeroProtocolo { get; set; } = string.Empty;
+    public string NfsWsIlogNumeroProtocolo { get; set; } = string.Empty;
 }
