@@ -64,7 +64,7 @@ public class Worker : BackgroundService
     private async Task ConsultarStatusProtocolo(DadosConexao dadosConexao, string nomeBase, CancellationToken stoppingToken)
     {
         NfsWsDb contextNfs = _dbContextManagerNfs.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
-        NfsWsIlogDb contextILog = _dbContextManagerIlog.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
+        NfsWsIlogDb contextIlog = _dbContextManagerIlog.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
         LwlDb contextLwl = _dbContextManagerLwl.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
         ZalrarelDb contextZalrarel = _dbContextManagerZalrarel.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
         CntDb contextCnt = _dbContextManagerCnt.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
@@ -92,7 +92,7 @@ public class Worker : BackgroundService
                     {
                         var mensagemErro = $"Registro em NFS_WS ID:{registro.NfsId} sem URL de Solicitação Status Protocolo.";
                         _logger.LogInformation(mensagemErro);
-                        await _nfsWsService.InserirNfsWsIlog(contextILog, registro.NfsId, mensagemErro, "Worker");
+                        await _nfsWsService.InserirNfsWsIlog(contextIlog, registro.NfsId, mensagemErro, "Worker");
                         continue;
                     }
 
@@ -100,7 +100,7 @@ public class Worker : BackgroundService
                     {
                         var mensagemErro = $"Registro em NFS_WS ID:{registro.NfsId} sem XML montado.";
                         _logger.LogInformation(mensagemErro);
-                        await _nfsWsService.InserirNfsWsIlog(contextILog, registro.NfsId, mensagemErro, "Worker");
+                        await _nfsWsService.InserirNfsWsIlog(contextIlog, registro.NfsId, mensagemErro, "Worker");
                         continue;
                     }
 
@@ -119,8 +119,8 @@ public class Worker : BackgroundService
                                 var erroResponse = (int)response.StatusCode;
                                 var mensagemErro = $"Erro na requisição: {erroResponse} - {response.ReasonPhrase}";
                                 _logger.LogError(mensagemErro);
-                                await _nfsWsService.InserirNfsWsIlog(contextILog, registro.NfsId, mensagemErro, "Worker");
-                                await _nfsWsService.AtualizarStatusFila(contextNfs, contextILog, registro.NfsId, "ERRO_EWS");
+                                await _nfsWsService.InserirNfsWsIlog(contextIlog, registro.NfsId, mensagemErro, "Worker");
+                                await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, registro.NfsId, "ERRO_EWS");
                                 continue;
                             }
 
@@ -128,12 +128,12 @@ public class Worker : BackgroundService
                             // record and sent in the queued message.
                             int idLwl = _logZalrarelLwl.GerarLogs(contextLwl, contextZalrarel, contextCnt, "WEBSERVICE LOTEGUIAS - SOLICITACAO STATUS PROTOCOLO", registro.NfsXml, "WEBSERVICE LOTEGUIAS - SITUACAO PROTOCOLO", xmlRetorno, registro.NfsWsUrlSolicStatProtocolo, "Worker - WSDLLoteGuias", "", "S");
 
-                            var atualizaEstagioComunicado = await _nfsWsService.AtualizarStatusFila(contextNfs, contextILog, registro.NfsId, "COMUNIC_WS");
+                            var atualizaEstagioComunicado = await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, registro.NfsId, "COMUNIC_WS");
                             // If the stage or the log id cannot be stored, no message is queued
                             // for this record.
                             if (!atualizaEstagioComunicado) continue;
 
-                            var acertaLwlNfsWs = await _nfsWsService.AtualizarLwlId(contextNfs, contextILog, registro.NfsId, idLwl);
+                            var acertaLwlNfsWs = await _nfsWsService.AtualizarLwlId(contextNfs, contextIlog, registro.NfsId, idLwl);
                             if (!acertaLwlNfsWs) continue;
 
                             var retorno = new NfsWsRetorno(registro.NfsId, registro.NfsNumero, registro.NfsTipo, registro.NfsSerie, registro.NfsWsTipoGuia, idLwl, "");
@@ -147,8 +147,8 @@ public class Worker : BackgroundService
                 {
                     var erroMsg = $"Erro ao enviar nota ID: {registro.NfsId} ao WebService. Erro: {ex.Message}";
                     _logger.LogError(ex, erroMsg);
-                    await _nfsWsService.InserirNfsWsIlog(contextILog, registro.NfsId, erroMsg, "WebService");
-                    await _nfsWsService.AtualizarStatusFila(contextNfs, contextILog, registro.NfsId, "ERRO_EWS");
+                    await _nfsWsService.InserirNfsWsIlog(contextIlog, registro.NfsId, erroMsg, "WebService");
+                    await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, registro.NfsId, "ERRO_EWS");
                 }
             }
         }
@@ -159,7 +159,7 @@ public class Worker : BackgroundService
         finally
         {
             // Runs even when the query or a record throws.
-            await contextILog.DisposeAsync();
+            await contextIlog.DisposeAsync();
             await contextCnt.DisposeAsync();
             await contextLwl.DisposeAsync();
             await contextZalrarel.DisposeAsync();

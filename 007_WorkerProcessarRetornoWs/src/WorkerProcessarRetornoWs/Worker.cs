@@ -35,8 +35,8 @@ namespace WorkerProcessarRetornoWs
 
             // A missing or non-numeric setting falls back to 1. Zero lets no task start, and a
             // negative value throws here.
-            int MaxProcessosSimultaneos = int.TryParse(GerenciadorConfiguracoes.AppSetting["WorkerLoteGuias:MaxProcessosSimultaneos"], out var max) ? max : 1;
-            _semaphore = new SemaphoreSlim(MaxProcessosSimultaneos);
+            int maxProcessos = int.TryParse(GerenciadorConfiguracoes.AppSetting["WorkerLoteGuias:MaxProcessosSimultaneos"], out var max) ? max : 1;
+            _semaphore = new SemaphoreSlim(maxProcessos);
             // Only "M" processes messages one at a time. Any other value runs them in parallel,
             // limited by the semaphore.
             _modoExecucao = GerenciadorConfiguracoes.AppSetting["WorkerLoteGuias:ModoExecucao"] ?? "M";
