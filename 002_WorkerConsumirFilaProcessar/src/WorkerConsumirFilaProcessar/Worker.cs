@@ -50,18 +50,15 @@ namespace WorkerConsumirFilaProcessar
             var valorMaxProcessos = GerenciadorConfiguracoes.AppSetting["WorkerLoteGuias:MaxProcessosSimultaneos"];
             if (valorMaxProcessos != null)
             {
-                if (int.TryParse(valorMaxProcessos, out maxProcessos))
-                    maxProcessos = int.Parse(valorMaxProcessos);
-                else
+                if (!int.TryParse(valorMaxProcessos, out maxProcessos))
                     maxProcessos = 1;
             }
 
             _semaphore = new SemaphoreSlim(maxProcessos);
 
-            var modoExecucao = GerenciadorConfiguracoes.AppSetting["WorkerLoteGuias:ModoExecucao"];
             // Only the exact value "M" processes notes one at a time on the polling loop. Any
             // other value runs them in parallel, bounded by the semaphore.
-            _modoExecucao = modoExecucao != null ? modoExecucao : "M";
+            _modoExecucao = GerenciadorConfiguracoes.AppSetting["WorkerLoteGuias:ModoExecucao"] ?? "M";
         }
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -191,7 +188,7 @@ namespace WorkerConsumirFilaProcessar
                                     // child.
                                     try
                                     {
-                                        _queueSender.EnviarParaFila(clienteId, "enviar_xml_ws", notaWS!);
+                                        _queueSender.EnviarParaFila(clienteId, "enviar_xml_ws", notaWS);
                                     }
                                     catch (Exception ex)
                                     {

@@ -89,7 +89,7 @@ namespace Worker.Shared.Services
             }
             catch (Exception ex)
             {
-                string msgErro = $"Erro ao executar fature.exe. Excption: " + ex.Message;
+                string msgErro = "Erro ao executar fature.exe. Excption: " + ex.Message;
                 _logger.LogError(ex, msgErro);
                 return false;
             }
@@ -150,7 +150,7 @@ namespace Worker.Shared.Services
             }
             catch (Exception ex)
             {
-                string msgErro = $"Erro ao executar fature.exe. Excption: " + ex.Message;
+                string msgErro = "Erro ao executar fature.exe. Excption: " + ex.Message;
                 _logger.LogError(ex, msgErro);
                 return false;
             }

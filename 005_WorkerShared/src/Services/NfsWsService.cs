@@ -154,12 +154,11 @@ namespace Worker.Shared.Services
         /// </summary>
         public async Task<List<NfsWsEnvio>> ObterNotasFilhas(NfsWsDb context, int nfsNfsId)
         {
-            List<NfsWsEnvio> notasFilhas = await context.NfsWs
+            return await context.NfsWs
             .AsNoTracking()
             .Where(n => n.NfsWsIdPai == nfsNfsId)
             .Select(n => new NfsWsEnvio(n.NfsId, n.NfsNumero, n.NfsTipo.Trim(), n.NfsSerie.Trim(), n.NfsStatus.Trim(), n.NfsXml, n.NfsComunicarConvenio.Trim(), n.NfsWsUrlEnvioLote.Trim(), n.NfsWsIdPai, n.NfsWsTipoGuia.Trim()))
             .ToListAsync();
-            return notasFilhas;
         }
 
 

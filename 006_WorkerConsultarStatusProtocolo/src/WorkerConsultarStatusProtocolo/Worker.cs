@@ -63,11 +63,11 @@ public class Worker : BackgroundService
 
     private async Task ConsultarStatusProtocolo(DadosConexao dadosConexao, string nomeBase, CancellationToken stoppingToken)
     {
-        NfsWsDb contextNfs = _dbContextManagerNfs.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
-        NfsWsIlogDb contextIlog = _dbContextManagerIlog.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
-        LwlDb contextLwl = _dbContextManagerLwl.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
-        ZalrarelDb contextZalrarel = _dbContextManagerZalrarel.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
-        CntDb contextCnt = _dbContextManagerCnt.GetDbContext(nomeBase, dadosConexao.ConnectionString!);
+        NfsWsDb contextNfs = _dbContextManagerNfs.GetDbContext(nomeBase, dadosConexao.ConnectionString);
+        NfsWsIlogDb contextIlog = _dbContextManagerIlog.GetDbContext(nomeBase, dadosConexao.ConnectionString);
+        LwlDb contextLwl = _dbContextManagerLwl.GetDbContext(nomeBase, dadosConexao.ConnectionString);
+        ZalrarelDb contextZalrarel = _dbContextManagerZalrarel.GetDbContext(nomeBase, dadosConexao.ConnectionString);
+        CntDb contextCnt = _dbContextManagerCnt.GetDbContext(nomeBase, dadosConexao.ConnectionString);
 
         try
         {
@@ -80,7 +80,7 @@ public class Worker : BackgroundService
                     && x.NfsWsDataExecSolicStatus <= DateTime.Now)
                 .ToListAsync(stoppingToken);
 
-            _logger.LogInformation("Busca registros com sucesso que comunicaram com o WS {resultado}", dados.Count()); ;
+            _logger.LogInformation("Busca registros com sucesso que comunicaram com o WS {resultado}", dados.Count);
 
             foreach (var registro in dados)
             {
@@ -116,8 +116,7 @@ public class Worker : BackgroundService
                             // reply.
                             if (!response.IsSuccessStatusCode && string.IsNullOrEmpty(xmlRetorno))
                             {
-                                var erroResponse = (int)response.StatusCode;
-                                var mensagemErro = $"Erro na requisição: {erroResponse} - {response.ReasonPhrase}";
+                                var mensagemErro = $"Erro na requisição: {(int)response.StatusCode} - {response.ReasonPhrase}";
                                 _logger.LogError(mensagemErro);
                                 await _nfsWsService.InserirNfsWsIlog(contextIlog, registro.NfsId, mensagemErro, "Worker");
                                 await _nfsWsService.AtualizarStatusFila(contextNfs, contextIlog, registro.NfsId, "ERRO_EWS");
