@@ -65,7 +65,7 @@ namespace Worker.Shared.Services
             public ulong DeliveryTag { get; set; }
         }
 
-        public QueueMessage<MensagemFila<T>>? ReceberDaFila<T>(string queueName) // Agora usa a classe interna
+        public QueueMessage<MensagemFila<T>>? ReceberDaFila<T>(string queueName)
         {
             try
             {
@@ -74,7 +74,7 @@ namespace Worker.Shared.Services
                 _channel.QueueDeclare(queue: queueName, durable: true, exclusive: false, autoDelete: false, arguments: null);
                 // autoAck is true, so the broker removes the message on delivery, and a message
                 // that fails to deserialise below is not redelivered.
-                var result = _channel.BasicGet(queueName, true);  // Passa o nome da fila corretamente
+                var result = _channel.BasicGet(queueName, true);
 
                 // null means the queue was empty.
                 if (result == null)
