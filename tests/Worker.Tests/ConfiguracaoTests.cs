@@ -7,8 +7,8 @@ using Worker.Shared.Extensions;
 namespace Worker.Tests;
 
 /// <summary>
-/// J7: Conexao lê o Smart.ini que WorkerLoteGuias:CaminhoIniWindows aponta (Smart.ini ao lado dos
-/// testes). J8: AddCustomDbContext.
+/// Conexao lê o Smart.ini que WorkerLoteGuias:CaminhoIniWindows aponta (Smart.ini ao lado dos
+/// testes); AddCustomDbContext.
 /// </summary>
 public class ConfiguracaoTests
 {

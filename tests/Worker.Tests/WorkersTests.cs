@@ -64,7 +64,7 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
-    public void J1_notas_EM_FILA_da_exportacao_viram_EXPORTANDO_e_vao_para_processar_xml()
+    public void Processo1_notas_EM_FILA_da_exportacao_viram_EXPORTANDO_e_vao_para_processar_xml()
     {
         Ambiente.Purgar("processar_xml");
         Nota(1, "EM_FILA", "EXPORTACAO_LOTE_GUIAS");
@@ -80,7 +80,7 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
-    public void J1_falha_ao_publicar_volta_a_nota_a_EM_FILA_e_a_proxima_passada_tenta_de_novo()
+    public void Processo1_falha_ao_publicar_volta_a_nota_a_EM_FILA_e_a_proxima_passada_tenta_de_novo()
     {
         Nota(4, "EM_FILA", "EXPORTACAO_LOTE_GUIAS");
         using var worker = new WorkerEmExecucao(ambiente, "003_WorkerEnviarFilaProcessar", _banco, senhaRabbit: "senha-errada");
@@ -89,7 +89,7 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
-    public void J2_filhas_que_comunicam_com_o_convenio_vao_para_enviar_xml_ws_com_a_url_da_nota()
+    public void Processo2_filhas_que_comunicam_com_o_convenio_vao_para_enviar_xml_ws_com_a_url_da_nota()
     {
         Ambiente.Purgar("processar_xml", "enviar_xml_ws");
         Nota(10, "EXPORTADO");
@@ -107,7 +107,7 @@ public class WorkersTests(Ambiente ambiente)
 
     // Nota deixada EXPORTANDO (ou em ERRO_XML) pelo executável, cliente fora do Smart.ini e modo paralelo.
     [Fact]
-    public void J2_nota_deixada_EXPORTANDO_vira_ERRO_XML_e_cliente_desconhecido_nao_toca_a_nota()
+    public void Processo2_nota_deixada_EXPORTANDO_vira_ERRO_XML_e_cliente_desconhecido_nao_toca_a_nota()
     {
         Ambiente.Purgar("processar_xml", "enviar_xml_ws");
         foreach (int id in new[] { 20, 21, 22, 23 }) Nota(id, "EXPORTANDO");
@@ -125,7 +125,7 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
-    public void J2_falha_do_executavel_grava_ilog_e_deixa_a_nota()
+    public void Processo2_falha_do_executavel_grava_ilog_e_deixa_a_nota()
     {
         Ambiente.Purgar("processar_xml", "enviar_xml_ws");
         Nota(25, "EXPORTANDO");
@@ -137,7 +137,7 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
-    public void J3_notas_enviadas_ao_ws_viram_COMUNIC_WS_com_logs_e_vao_para_processar_retorno_xml()
+    public void Processo3_notas_enviadas_ao_ws_viram_COMUNIC_WS_com_logs_e_vao_para_processar_retorno_xml()
     {
         Ambiente.Purgar("enviar_xml_ws", "processar_retorno_xml");
         Nota(30, "EXPORTADO");
@@ -159,7 +159,7 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
-    public void J3_url_vazia_da_ERRO_XML_e_resposta_404_vazia_da_ERRO_EWS_na_nota_e_na_mae()
+    public void Processo3_url_vazia_da_ERRO_XML_e_resposta_404_vazia_da_ERRO_EWS_na_nota_e_na_mae()
     {
         Ambiente.Purgar("enviar_xml_ws", "processar_retorno_xml");
         foreach (int id in new[] { 40, 42 }) Nota(id, "EXPORTADO");
@@ -177,7 +177,7 @@ public class WorkersTests(Ambiente ambiente)
     [Theory]
     [InlineData("007_WorkerProcessarRetornoWs", "processar_retorno_xml", "EXPORTACAO_LOTE_GUIAS")]
     [InlineData("001_WorkerProcessarRetornoStatusProt", "processar_retorno_solicitacao_status_protocolo", "SOLIC_STATUS_PROTOCOLO")]
-    public void J4_J6_retorno_vai_ao_executavel_e_falha_dele_grava_ilog(string projeto, string fila, string etapa)
+    public void Processos4_e_6_retorno_vai_ao_executavel_e_falha_dele_grava_ilog(string projeto, string fila, string etapa)
     {
         Ambiente.Purgar(fila);
         Nota(50, "COMUNIC_WS");
@@ -193,7 +193,7 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
-    public void J5_protocolo_vencido_vira_COMUNIC_WS_e_vai_para_a_fila_e_o_futuro_fica()
+    public void Processo5_protocolo_vencido_vira_COMUNIC_WS_e_vai_para_a_fila_e_o_futuro_fica()
     {
         Ambiente.Purgar("processar_retorno_solicitacao_status_protocolo");
         Nota(60, "EM_FILA", "SOLIC_STATUS_PROTOCOLO", urlStatus: ambiente.UrlWs);
@@ -208,7 +208,7 @@ public class WorkersTests(Ambiente ambiente)
     }
 
     [Fact]
-    public void J5_sem_url_so_grava_ilog_e_resposta_404_vazia_da_ERRO_EWS()
+    public void Processo5_sem_url_so_grava_ilog_e_resposta_404_vazia_da_ERRO_EWS()
     {
         Nota(70, "PENDENTE", "SOLIC_STATUS_PROTOCOLO");
         Nota(71, "EM_FILA", "SOLIC_STATUS_PROTOCOLO", urlStatus: $"http://127.0.0.1:{ambiente.PortaWs}/inexistente");
