@@ -78,7 +78,7 @@ namespace Worker.Shared.Entities
                 string[] nomesBase = iniData["CONEXOES_WLG"]["Bases"]
                     .Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-                string? ultimaAssinatura = null;
+                string? primeiraAssinatura = null;
 
                 foreach (string nomeBase in nomesBase)
                 {
@@ -107,9 +107,9 @@ namespace Worker.Shared.Entities
 
                     // Each base is compared only with the first base's signature. A base with the
                     // same server, login, user id and database is skipped, whatever its password.
-                    if (ultimaAssinatura == null)
-                        ultimaAssinatura = assinatura;
-                    else if (assinatura == ultimaAssinatura)
+                    if (primeiraAssinatura == null)
+                        primeiraAssinatura = assinatura;
+                    else if (assinatura == primeiraAssinatura)
                     {
                         Console.WriteLine($"Ignorado: {nomeBase} não foi configurado no Smart.ini corretamente.");
                         continue;
